@@ -2,8 +2,10 @@
  * The window shown after sign-in, built from the LoginResult. Load fills the chat from an AuthOk:
  * the general room first, one conversation per other member, then the messages oldest first, each
  * id once. Frames from the client's read loop come back on the UI thread through the dispatcher
- * and update the lists. When the connection is lost, a loop finds the server again every few
- * seconds and signs in with the token; a refused token returns to the login. "Se déconnecter"
+ * and update the lists. The task board shows one column per status; its dialogs and drag and drop
+ * send task frames, and only task.upsert and task.deleted from the server change the cards. When
+ * the connection is lost, a loop finds the server again every few seconds and signs in with the
+ * token; a refused token returns to the login. "Se déconnecter"
  * sends auth.logout and forgets the remembered token; a ready update shows a banner whose button
  * closes the window with App.RestartForUpdate set. Closing always disposes the client.
  */
@@ -21,6 +23,7 @@ public partial class MainWindow : Window
     /// <summary>Ids des messages affichés : un message reçu deux fois n'apparaît qu'une fois.</summary>
     private readonly HashSet<long> _messageIds = [];
     private readonly Dictionary<long, UserDto> _users = [];
+    private readonly TaskColumn[] _columns = [new("todo", "À faire"), new("doing", "En cours"), new("done", "Terminé")];
     private readonly bool _remember;
     private ConnectionTarget _target;
     private CytevioClient _client;
@@ -37,6 +40,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         (_client, _auth, _target, _token, _remember) = (login.Client, login.Auth, login.Target, login.Token, login.Remember);
         ConversationList.ItemsSource = _conversations;
+        TaskBoard.ItemsSource = _columns;
         Load(_auth);
         Attach(_client);
 
@@ -62,6 +66,11 @@ public partial class MainWindow : Window
         foreach (var message in auth.Messages.OrderBy(m => m.SentAt))
             AddMessage(message, countUnread: false);
         ConversationList.SelectedItem = _conversations.FirstOrDefault(c => c.PeerId == openPeer) ?? _conversations[0];
+
+        foreach (var column in _columns)
+            column.Cards.Clear();
+        foreach (var task in auth.Tasks)
+            UpsertTask(task);
     }
 
     private void Attach(CytevioClient client)
@@ -85,6 +94,12 @@ public partial class MainWindow : Window
                 var before = frame.Read<ChatPurgeDto>().Before;
                 foreach (var conversation in _conversations)
                     conversation.RemoveOlderThan(before, _messageIds);
+                break;
+            case PacketTypes.TaskUpsert:
+                UpsertTask(frame.Read<TaskDto>());
+                break;
+            case PacketTypes.TaskDeleted:
+                RemoveTask(frame.Read<TaskIdDto>().Id);
                 break;
             case PacketTypes.Error:
                 ShowStatus(frame.Read<ErrorDto>().Message);
@@ -147,6 +162,73 @@ public partial class MainWindow : Window
         if (e.Key != Key.Enter) return;
         e.Handled = true;
         Send_Click(sender, e);
+    }
+
+    // ---------------------------------------------------------------- Tâches
+
+    /// <summary>Remplace ou ajoute la carte d'une tâche, à sa place dans la colonne de son statut.</summary>
+    private void UpsertTask(TaskDto task)
+    {
+        RemoveTask(task.Id);
+        var column = _columns.FirstOrDefault(c => c.Status == task.Status);
+        if (column == null) return;
+        var assignee = task.AssigneeId is { } id ? _users.GetValueOrDefault(id)?.DisplayName : null;
+        var creator = _users.GetValueOrDefault(task.CreatedBy)?.DisplayName ?? "?";
+        var card = new TaskCardVM(task, assignee, creator, task.AssigneeId == _auth.Me.Id);
+        column.Cards.Insert(column.Cards.TakeWhile(c => c.Position <= task.Position).Count(), card);
+    }
+
+    private void RemoveTask(long id)
+    {
+        foreach (var column in _columns)
+            if (column.Cards.FirstOrDefault(c => c.Id == id) is { } card)
+                column.Cards.Remove(card);
+    }
+
+    /// <summary>"Non assigné" d'abord, puis les membres.</summary>
+    private List<AssigneeOption> Assignees() =>
+        [new(null, "Non assigné"), .. _users.Values.OrderBy(u => u.DisplayName).Select(u => new AssigneeOption(u.Id, u.DisplayName))];
+
+    private async void NewTask_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new TaskEditWindow(null, Assignees(), NewTaskTitle.Text.Trim()) { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        // No status: the server puts the task in "todo".
+        if (await SendAsync(PacketTypes.TaskCreate, new TaskCreateDto(dialog.TaskTitle, dialog.TaskNotes, null, dialog.AssigneeId, dialog.Due)))
+            NewTaskTitle.Clear();
+    }
+
+    private async void Card_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ClickCount != 2 || ((FrameworkElement)sender).DataContext is not TaskCardVM card) return;
+        var dialog = new TaskEditWindow(card.Dto, Assignees()) { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        if (dialog.DeleteRequested)
+            await SendAsync(PacketTypes.TaskDelete, new TaskIdDto(card.Id));
+        else
+            await SendAsync(PacketTypes.TaskUpdate, new TaskUpdateDto(card.Id, dialog.TaskTitle, dialog.TaskNotes, dialog.AssigneeId, dialog.Due));
+    }
+
+    private void Card_MouseMove(object sender, MouseEventArgs e)
+    {
+        if (e.LeftButton == MouseButtonState.Pressed && sender is FrameworkElement { DataContext: TaskCardVM card } element)
+            DragDrop.DoDragDrop(element, card, DragDropEffects.Move);
+    }
+
+    private async void Column_Drop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(typeof(TaskCardVM)) is not TaskCardVM card
+            || ((FrameworkElement)sender).DataContext is not TaskColumn column) return;
+        var target = (e.OriginalSource as FrameworkElement)?.DataContext as TaskCardVM;
+        if (target?.Id == card.Id) return;
+
+        // Sur une carte : entre elle et sa voisine du dessus ; ailleurs : après la dernière carte.
+        var cards = column.Cards.Where(c => c.Id != card.Id).ToList();
+        var index = target is null ? -1 : cards.IndexOf(target);
+        var position = index < 0 ? (cards.Count > 0 ? cards[^1].Position + 1 : 1)
+            : index == 0 ? cards[0].Position - 1
+            : (cards[index - 1].Position + cards[index].Position) / 2;
+        await SendAsync(PacketTypes.TaskMove, new TaskMoveDto(card.Id, column.Status, position));
     }
 
     /// <summary>Envoie une trame ; un échec s'affiche sur la ligne d'état.</summary>
