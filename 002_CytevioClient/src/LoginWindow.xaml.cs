@@ -172,8 +172,17 @@ public partial class LoginWindow : Window
                     target, "auth.login",
                     new LoginRequest(null, null, token, 1));
                 // remember is forced to true so the new token returned by the server replaces the
-                // stored one.
-                Complete(client, ok, target, remember: true);
+                // stored one. If Complete fails, the connected client is disposed before the error
+                // reaches RunAsync.
+                try
+                {
+                    Complete(client, ok, target, remember: true);
+                }
+                catch
+                {
+                    await client.DisposeAsync();
+                    throw;
+                }
             }
             catch (AuthenticationFailedException)
             {
