@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using Cytevio.Shared;
-using WpfMedia = System.Windows.Media;
 
 namespace Cytevio.Client;
 
@@ -169,7 +168,7 @@ public partial class LoginWindow : Window
             try
             {
                 var (client, ok) = await Connector.ConnectAsync(
-                    target, "auth.login",
+                    target, PacketTypes.Login,
                     new LoginRequest(null, null, token, 1));
                 // remember is forced to true so the new token returned by the server replaces the
                 // stored one. If Complete fails, the connected client is disposed before the error
@@ -215,7 +214,7 @@ public partial class LoginWindow : Window
             return;
         }
 
-        await ConnectAndAuthAsync("auth.login",
+        await ConnectAndAuthAsync(PacketTypes.Login,
             new LoginRequest(username, password, null, 1), username);
     }
 
@@ -251,7 +250,7 @@ public partial class LoginWindow : Window
             return;
         }
 
-        await ConnectAndAuthAsync("auth.register",
+        await ConnectAndAuthAsync(PacketTypes.Register,
             new RegisterRequest(username, displayName, RegPassword.Password, RegCode.Text.Trim(),
                 1), username);
     }
@@ -483,7 +482,7 @@ public partial class LoginWindow : Window
             : (Brush)FindResource("DangerBrush");
         StatusBorder.Background = info
             ? (Brush)FindResource("BorderBrush")
-            : new WpfMedia.SolidColorBrush(WpfMedia.Color.FromRgb(254, 242, 242));
+            : new SolidColorBrush(Color.FromRgb(254, 242, 242));
         StatusBorder.Visibility = Visibility.Visible;
     }
 
