@@ -72,43 +72,43 @@ public sealed class TaskCardVM
     /// <summary>
     /// Today, tomorrow and yesterday are shown as words; other dates as "d MMM", or "d MMM yyyy" for another year.
     /// </summary>
-    public string DueText 
-    { 
+    public string DueText
+    {
         get
-{
-    if (Dto.Due is not { } due)
-        return "";
+        {
+            if (Dto.Due is not { } due)
+                return "";
 
-    var demain = DateOnly.FromDateTime(DateTime.Today).AddDays(1);           // date of tomorow
-    var hier = DateOnly.FromDateTime(DateTime.Today).AddDays(-1);         // date of yesterday
+            var demain = DateOnly.FromDateTime(DateTime.Today).AddDays(1);   // date of tomorrow
+            var hier = DateOnly.FromDateTime(DateTime.Today).AddDays(-1);   // date of yesterday
 
-    if (due == DateOnly.FromDateTime(DateTime.Today))
-        return "Aujourd'hui";
+            if (due == DateOnly.FromDateTime(DateTime.Today))
+                return "Aujourd'hui";
 
-    if (due == demain)
-        return "Demain";
+            if (due == demain)
+                return "Demain";
 
-    if (due == hier)
-        return "Hier";
+            if (due == hier)
+                return "Hier";
 
-    // Falls through only for dates other than yesterday, today and tomorrow. The month is
-    // abbreviated in French, and the year is added only when it differs from the current year.
-    return due.ToString($"{(due.Year == DateTime.Today.Year ? "d MMM" : "d MMM yyyy")}", Fr.Culture);
-}
+            // Falls through only for dates other than yesterday, today and tomorrow. The month is
+            // abbreviated in French, and the year is added only when it differs from the current year.
+            return due.ToString(due.Year == DateTime.Today.Year ? "d MMM" : "d MMM yyyy", Fr.Culture);
+        }
     }
 
     public string ToolTipText
     {
         get
-{
-    // The creation time is converted to local time before formatting; a done time is added on a
-    // second line only when DoneAt has a value.
-    var parts = $"Créée par {_creatorName} le {Dto.CreatedAt.LocalDateTime.ToString("d MMMM à HH:mm", Fr.Culture)}";
+        {
+            // The creation time is converted to local time before formatting; a done time is added on a
+            // second line only when DoneAt has a value.
+            var text = $"Créée par {_creatorName} le {Dto.CreatedAt.LocalDateTime.ToString("d MMMM à HH:mm", Fr.Culture)}";
 
-    if (Dto.DoneAt is { } doneAt)
-        parts += $"\nTerminée le {doneAt.LocalDateTime.ToString("d MMMM à HH:mm", Fr.Culture)}";
+            if (Dto.DoneAt is { } doneAt)
+                text += $"\nTerminée le {doneAt.LocalDateTime.ToString("d MMMM à HH:mm", Fr.Culture)}";
 
-    return parts + "\nDouble-clic pour modifier · glisser-déposer pour déplacer";
-}
+            return text + "\nDouble-clic pour modifier · glisser-déposer pour déplacer";
+        }
     }
 }
