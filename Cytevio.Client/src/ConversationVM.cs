@@ -13,7 +13,7 @@ using Cytevio.Shared;
 namespace Cytevio.Client;
 
 /// <summary>
-/// OBSERVABLE OBJECT — un élément du fil de conversation (un message, avec un séparateur
+/// Un élément du fil de conversation (un message, avec un séparateur
 /// de jour quand c'est le premier du jour — comme WhatsApp/Teams).
 /// <see cref="DayText"/> est "aujourd'hui"/"hier"/"mardi 18 juin"…
 /// </summary>
@@ -66,7 +66,7 @@ public sealed class MessageVM : ObservableObject
 }
 
 /// <summary>
-/// OBSERVABLE OBJECT — une conversation de l'onglet Chat : soit le salon général (<see cref="PeerId"/>
+/// Une conversation de l'onglet Chat : soit le salon général (<see cref="PeerId"/>
 /// null), soit une conversation privée avec un utilisateur précis.
 /// La liste des messages est une ObservableCollection : <c>Add</c> déclenche tout seul la mise
 /// à jour de l'écran.

@@ -10,7 +10,7 @@ using System.Windows.Media;
 namespace Cytevio.Client;
 
 /// <summary>
-/// BASE COMMUNE des objets observables affichés par les pages : tout objet affiché en
+/// Base commune des objets observables affichés par les pages : tout objet affiché en
 /// binding WPF doit notifier lui-même ses changements.
 /// </summary>
 public abstract class ObservableObject : INotifyPropertyChanged

@@ -2,8 +2,6 @@
  * Gathers the message type names as string constants, grouped by a dotted prefix for sign-in, chat
  * and task actions, with unprefixed names for ping, pong, error and users.
  */
-using System.Text.Json;
-
 namespace Cytevio.Shared;
 
 public static class PacketTypes
